@@ -105,8 +105,8 @@ public class BaseAI : MonoBehaviour
     }
 
     /// <summary>
-    /// Steps toward the point on the ground; a solid collider taller than a low step stops the
-    /// step. True once within dist of the point.
+    /// Steps toward the point and stands on the ground there; a solid collider taller than a low
+    /// step stops the step. True once within dist of the point.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected bool MoveTo(float dt, Vector3 point, float dist, bool run)
@@ -121,7 +121,7 @@ public class BaseAI : MonoBehaviour
         var radius = GetComponent<Character>() is Character character ? character.GetRadius() : 0.5f;
         var body = next + Vector3.up * (LowStep + radius);
         if (Physics.Colliders.Any(c => ZoneSystem.Solid(c) && Physics.Touches(c.bounds, body, body, radius))) return false;
-        if (!ZoneSystem.instance.Ground(next, position.y + LowStep, out next.y)) return false;
+        if (!ZoneSystem.instance.GetSolidHeight(next, out next.y)) return false;
         transform.position = next;
         toPoint = point - next;
         toPoint.y = 0f;
@@ -172,20 +172,20 @@ public class ZoneSystem
     /// <summary>Lava areas, listed by the host; only their x and z extent counts.</summary>
     public readonly List<Bounds> m_lava = new List<Bounds>();
 
-    /// <summary>Walls, floors and terrain: neither a trigger nor part of a character.</summary>
-    internal static bool Solid(Collider c) => !c.isTrigger && c.GetComponentInParent<Character>() == null;
+    private static readonly int Terrain = LayerMask.NameToLayer("terrain");
 
-    /// <summary>The highest top of a solid collider under p, no higher than maxTop.</summary>
-    internal bool Ground(Vector3 p, float maxTop, out float height)
+    /// <summary>Walls and floors: not terrain, not a trigger, not part of a character.</summary>
+    internal static bool Solid(Collider c) => c.gameObject.layer != Terrain && !c.isTrigger && c.GetComponentInParent<Character>() == null;
+
+    /// <summary>The highest top of terrain or a solid collider under p, no higher than p.y + heightMargin.</summary>
+    public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000)
     {
-        var tops = Physics.Colliders.Where(Solid).Select(c => c.bounds)
-            .Where(b => b.min.x <= p.x && p.x <= b.max.x && b.min.z <= p.z && p.z <= b.max.z && b.max.y <= maxTop)
+        var tops = Physics.Colliders.Where(c => Solid(c) || c.gameObject.layer == Terrain).Select(c => c.bounds)
+            .Where(b => b.min.x <= p.x && p.x <= b.max.x && b.min.z <= p.z && p.z <= b.max.z && b.max.y <= p.y + heightMargin)
             .Select(b => b.max.y).ToList();
         height = tops.Count > 0 ? tops.Max() : 0f;
         return tops.Count > 0;
     }
-
-    public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000) => Ground(p, p.y + heightMargin, out height);
 
     public bool IsLava(Vector3 p) => m_lava.Any(b => b.min.x <= p.x && p.x <= b.max.x && b.min.z <= p.z && p.z <= b.max.z);
 }
