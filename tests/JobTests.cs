@@ -20,9 +20,9 @@ public class JobTests : Host
         Vector3 smoke = new Vector3(8f, 32f, 0f), nearWall = new Vector3(0f, 32f, 6.5f);
         Assert.False(ai.IsValidRandomMovePoint(smoke));
         Assert.False(ai.IsValidRandomMovePoint(smoke));
-        Assert.False(ai.IsValidRandomMovePoint(nearWall));
         Time.time += 10f;
         Assert.False(ai.IsValidRandomMovePoint(smoke));
+        Assert.False(ai.IsValidRandomMovePoint(nearWall));
         var lines = Log.ToString().Split('\n');
         Assert.Equal(2, lines.Count(l => l.EndsWith("[TameAI] T wander destination refused: Smoke.")));
         Assert.Equal(1, lines.Count(l => l.EndsWith("[TameAI] T wander destination refused: Structure.")));
