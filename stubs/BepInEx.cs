@@ -76,11 +76,9 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T>
     {
         private T value;
-        public string Section { get; }
-        public string Key { get; }
         public ConfigDescription Description { get; }
 
-        internal ConfigEntry(string section, string key, T value, ConfigDescription description) { Section = section; Key = key; Description = description; Value = value; }
+        internal ConfigEntry(T value, ConfigDescription description) { Description = description; Value = value; }
 
         /// <summary>Clamped to the acceptable values on set.</summary>
         public T Value
@@ -122,7 +120,7 @@ namespace BepInEx.Configuration
             if (read.TryGetValue(section + "." + key, out var text))
                 try { value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
                 catch (FormatException) { }
-            var entry = new ConfigEntry<T>(section, key, value, configDescription);
+            var entry = new ConfigEntry<T>(value, configDescription);
             entries.Add((section, key, configDescription.Description, () => entry.Text));
             Save();
             return entry;

@@ -38,5 +38,6 @@ public abstract class Host : IDisposable
         World?.Dispose();
         Object.Destroy(Loader);
         Console.SetOut(console);
+        if (Directory.Exists(BepInEx.Paths.ConfigPath)) Directory.Delete(BepInEx.Paths.ConfigPath, true);
     }
 }
