@@ -1,7 +1,6 @@
 // Stand-in for the game's own assembly: creatures, their AI tick and the world they stand in, each
 // answer computed from what the host built. Methods the plugin patches keep one overload each and
 // are never inlined, so the patches reach them.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -12,7 +11,7 @@ public class Character : MonoBehaviour
     private static readonly List<Character> All = new List<Character>();
     public string m_name = "";
     public float m_health = 100f;
-    /// <summary>Set by the host: a rider sits on it, or it is attached to something.</summary>
+    /// <summary>Set by the host: it has a rider, is attached to something, or flies.</summary>
     public bool m_ridden, m_attached, m_flying;
     private bool m_tamed;
 
