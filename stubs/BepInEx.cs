@@ -117,9 +117,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
             var value = defaultValue;
-            if (read.TryGetValue(section + "." + key, out var text))
-                try { value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
-                catch (FormatException) { }
+            if (read.TryGetValue(section + "." + key, out var text)) value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
             var entry = new ConfigEntry<T>(value, configDescription);
             entries.Add((section, key, configDescription.Description, () => entry.Text));
             Save();

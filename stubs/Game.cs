@@ -117,7 +117,7 @@ public class BaseAI : MonoBehaviour
         if (toPoint.magnitude <= reach) return true;
         transform.rotation = Quaternion.LookRotation(toPoint);
         var next = position + toPoint.normalized * Mathf.Min(toPoint.magnitude, (run ? RunSpeed : WalkSpeed) * dt);
-        var radius = GetComponent<Character>() is Character character ? character.GetRadius() : 0.5f;
+        var radius = GetComponent<Character>().GetRadius();
         var body = next + Vector3.up * (LowStep + radius);
         if (Physics.Colliders.Any(c => ZoneSystem.Solid(c) && Physics.Touches(c.bounds, body, body, radius))) return false;
         if (!ZoneSystem.instance.GetSolidHeight(next, out next.y)) return false;
@@ -152,7 +152,8 @@ public class ZNetView : MonoBehaviour
     /// <summary>Set by the host when another client owns the creature.</summary>
     public bool m_remote;
     private readonly ZDO m_zdo = new ZDO();
-    public bool IsValid() => m_zdo != null;
+    /// <summary>Valid while its object is in the world.</summary>
+    public bool IsValid() => GameObject.Live.Contains(gameObject);
     public bool IsOwner() => !m_remote;
     public ZDO GetZDO() => m_zdo;
 }
@@ -173,20 +174,25 @@ public class ZoneSystem
 
     private static readonly int Terrain = LayerMask.NameToLayer("terrain");
 
-    /// <summary>Walls and floors: not terrain, not a trigger, not part of a character.</summary>
-    internal static bool Solid(Collider c) => c.gameObject.layer != Terrain && !c.isTrigger && c.GetComponentInParent<Character>() == null;
+    /// <summary>What can be stood on: terrain, walls and floors; not a trigger, not part of a character.</summary>
+    private static bool Ground(Collider c) => !c.isTrigger && c.GetComponentInParent<Character>() == null;
+
+    /// <summary>Walls and floors: ground that is not terrain.</summary>
+    internal static bool Solid(Collider c) => Ground(c) && c.gameObject.layer != Terrain;
+
+    private static bool Over(Bounds b, Vector3 p) => b.min.x <= p.x && p.x <= b.max.x && b.min.z <= p.z && p.z <= b.max.z;
 
     /// <summary>The highest top of terrain or a solid collider under p, no higher than p.y + heightMargin.</summary>
     public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000)
     {
-        var tops = Physics.Colliders.Where(c => Solid(c) || c.gameObject.layer == Terrain).Select(c => c.bounds)
-            .Where(b => b.min.x <= p.x && p.x <= b.max.x && b.min.z <= p.z && p.z <= b.max.z && b.max.y <= p.y + heightMargin)
+        var tops = Physics.Colliders.Where(Ground).Select(c => c.bounds)
+            .Where(b => Over(b, p) && b.max.y <= p.y + heightMargin)
             .Select(b => b.max.y).ToList();
         height = tops.Count > 0 ? tops.Max() : 0f;
         return tops.Count > 0;
     }
 
-    public bool IsLava(Vector3 p) => m_lava.Any(b => b.min.x <= p.x && p.x <= b.max.x && b.min.z <= p.z && p.z <= b.max.z);
+    public bool IsLava(Vector3 p) => m_lava.Any(b => Over(b, p));
 }
 
 public class Pathfinding
