@@ -185,8 +185,10 @@ namespace PriraVia.TameAI
             // Moves under 0.1 m are treated as clear, which also avoids dividing by a near-zero
             // length.
             if (maximum < 0.1f) return false;
+            // Colliders the sphere already overlaps at the start are reported at distance 0; they
+            // are where the creature stands, not an opening ahead.
             var count = Physics.SphereCastNonAlloc(start, radius, delta / maximum, CastHits, maximum, SolidMask, QueryTriggerInteraction.Ignore);
-            for (var i = 0; i < count; i++) if (Foreign(self, CastHits[i].collider)) return true;
+            for (var i = 0; i < count; i++) if (CastHits[i].distance > 0f && Foreign(self, CastHits[i].collider)) return true;
             return false;
         }
 

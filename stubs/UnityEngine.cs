@@ -268,6 +268,7 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Collider collider;
+        public float distance;
     }
 
     public static class Physics
@@ -275,15 +276,18 @@ namespace UnityEngine
         internal static IEnumerable<Collider> Colliders => GameObject.Live.SelectMany(o => o.components).OfType<Collider>().ToList();
 
         /// <summary>Whether a sphere of the radius, moved from a to b in samples, touches the box.</summary>
-        internal static bool Touches(Bounds box, Vector3 a, Vector3 b, float radius)
+        internal static bool Touches(Bounds box, Vector3 a, Vector3 b, float radius) => Reach(box, a, b, radius) >= 0f;
+
+        /// <summary>How far a sphere of the radius, moved from a to b in samples, goes before it touches the box; -1 if it never does.</summary>
+        private static float Reach(Bounds box, Vector3 a, Vector3 b, float radius)
         {
             var samples = Mathf.CeilToInt(Vector3.Distance(a, b) / Mathf.Max(radius * 0.5f, 0.1f));
             for (var i = 0; i <= samples; i++)
             {
                 var p = Vector3.Lerp(a, b, samples == 0 ? 0f : i / (float)samples);
-                if ((box.ClosestPoint(p) - p).sqrMagnitude <= radius * radius) return true;
+                if ((box.ClosestPoint(p) - p).sqrMagnitude <= radius * radius) return Vector3.Distance(a, p);
             }
-            return false;
+            return -1f;
         }
 
         private static IEnumerable<Collider> Query(Vector3 a, Vector3 b, float radius, int layerMask, QueryTriggerInteraction q) =>
@@ -305,9 +309,12 @@ namespace UnityEngine
         public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
             Fill(Query(point0, point1, radius, layerMask, queryTriggerInteraction), results);
 
-        /// <summary>As in the engine, colliders the sphere already overlaps at its origin are not hits.</summary>
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
-            Fill(Query(origin, origin + direction.normalized * maxDistance, radius, layerMask, queryTriggerInteraction)
-                .Where(c => !Touches(c.bounds, origin, origin, radius)).Select(c => new RaycastHit { collider = c }), results);
+        /// <summary>As in the engine, colliders the sphere already overlaps at its origin are hits at distance 0.</summary>
+        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            var end = origin + direction.normalized * maxDistance;
+            return Fill(Query(origin, end, radius, layerMask, queryTriggerInteraction)
+                .Select(c => new RaycastHit { collider = c, distance = Reach(c.bounds, origin, end, radius) }), results);
+        }
     }
 }

@@ -26,6 +26,8 @@ public class JobTests : Host
         var lines = Log.ToString().Split('\n');
         Assert.Equal(2, lines.Count(l => l.EndsWith("[TameAI] T wander destination refused: Smoke.")));
         Assert.Equal(1, lines.Count(l => l.EndsWith("[TameAI] T wander destination refused: Structure.")));
+        world["T"].transform.position = new Vector3(0f, 32f, 7.2f);
+        Assert.True(ai.IsValidRandomMovePoint(new Vector3(0f, 32f, 3f)));
         Object.Destroy(Loader);
         Assert.True(ai.IsValidRandomMovePoint(smoke));
         Assert.True(ai.IsValidRandomMovePoint(nearWall));
