@@ -67,7 +67,7 @@ namespace PriraVia.TameAI
             PackOuterRadius=Config.Bind("Follow","PackOuterRadius",11f,new ConfigDescription("Preferred outer formation radius around the followed player, metres.",new AcceptableValueRange<float>(6f,20f)));
             PackSpacing=Config.Bind("Follow","PackSpacing",2.5f,new ConfigDescription("Extra spacing sought between following tames, metres.",new AcceptableValueRange<float>(1f,6f)));
             (harmony=new Harmony(Guid)).PatchAll(typeof(TameAIPlugin).Assembly);
-            Logger.LogInfo("PriraVia TameAI "+Version+" loaded; local-owner navigation safeguards active.");
+            Logger.LogInfo(Name+" "+Version+" loaded; local-owner navigation safeguards active.");
         }
 
         /// <summary>
