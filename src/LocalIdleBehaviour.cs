@@ -69,8 +69,7 @@ internal static class LocalBehaviour {
     // currently handled here. Returning true lets the stock idle movement run.
     if (!Authority.IsLocalParkedTame(ai, out Character self, out _)) { Forget(ai); return true; }
     if (Authority.IsCompanionAlpha(self)) { Forget(ai); return true; }
-    bool playerNearby = HasNearbyPlayer(self.transform.position);
-    if (!playerNearby) { Forget(ai); return true; }
+    if (!HasNearbyPlayer(self.transform.position)) { Forget(ai); return true; }
     State state = Get(ai);
     float now = Time.time;
 
