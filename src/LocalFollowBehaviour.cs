@@ -40,7 +40,7 @@ internal static class PackFollowBehaviour {
     if (state.NextHazardScan <= now) {
       state.NextHazardScan = now + 0.7f + Fraction(ai.GetInstanceID(), 0.45f);
       if (HazardScanner.NearbyConstructedHazard(character, 7f,
-              out Vector3 point, out float radius, out _) || HazardScanner.DangerAt(character, origin, true)) {
+              out Vector3 point, out float keepAway, out _) || HazardScanner.DangerAt(character, origin, true)) {
         // DangerAt can fire without a constructed hazard. Then point stays zero and the animal
         // moves away from the owner instead.
         Vector3 direction = origin - (point == Vector3.zero ? owner : point);
@@ -48,10 +48,10 @@ internal static class PackFollowBehaviour {
         if (direction.sqrMagnitude < 0.01f) direction = character.transform.forward;
         state.HarmDirection = direction.normalized;
         state.EscapeUntil = now + 1.5f;
-        // The escape distance is the hazard radius plus 1, clamped to 4 to 8. A radius of 2 gives
-        // 3, raised to 4.
+        // The escape distance is the keep-away distance plus 1, clamped to 4 to 8. A keep-away of
+        // 2 gives 3, raised to 4.
         state.HasTarget = PickSafeTarget(ai, character, origin, state.HarmDirection,
-            Mathf.Clamp(radius + 1f, 4f, 8f),
+            Mathf.Clamp(keepAway + 1f, 4f, 8f),
             out state.Target);
       }
     }

@@ -79,7 +79,7 @@ internal static class LocalBehaviour {
       state.NextHazardScan = now + 0.75f + StableFraction(ai.GetInstanceID(), 0.55f);
       if (TameAIPlugin.CalmHazardEscape.Value &&
           HazardScanner.NearbyConstructedHazard(self, 8f,
-              out Vector3 point, out float radius, out string hazardName)) {
+              out Vector3 point, out float keepAway, out string hazardName)) {
         Vector3 direction = self.transform.position - point;
         direction.y = 0f;
         if (direction.sqrMagnitude < 0.01f) direction = self.transform.forward;
@@ -87,7 +87,7 @@ internal static class LocalBehaviour {
         state.Current = Mode.HazardEscape;
         state.Until = now + 1.5f;
         state.HazardName = hazardName;
-        PickEscape(ai, self, state, point, Mathf.Clamp(radius + 1f, 3f, 7f));
+        PickEscape(ai, self, state, point, Mathf.Clamp(keepAway + 1f, 3f, 7f));
       }
     }
 
