@@ -38,7 +38,7 @@ internal static class PackFollowBehaviour {
     Vector3 owner = follow.transform.position;
 
     if (state.NextHazardScan <= now) {
-      state.NextHazardScan = now + 0.7f + Fraction(ai.GetInstanceID(), 0.45f);
+      state.NextHazardScan = now + 0.7f + StableFraction(ai.GetInstanceID(), 0.45f);
       if (HazardScanner.NearbyConstructedHazard(character, 7f,
               out Vector3 point, out float keepAway, out _) || HazardScanner.DangerAt(character, origin, true)) {
         // DangerAt can fire without a constructed hazard. Then point stays zero and the animal
@@ -70,7 +70,7 @@ internal static class PackFollowBehaviour {
     float distanceToOwner = HorizontalDistance(origin, owner);
     float desired = character.GetRadius() + TameAIPlugin.PackSpacing.Value;
     if (now >= state.NextSeparation) {
-      state.NextSeparation = now + 0.35f + Fraction(ai.GetInstanceID(), 0.25f);
+      state.NextSeparation = now + 0.35f + StableFraction(ai.GetInstanceID(), 0.25f);
       state.Repulsion = Separation(character, follow, desired);
     }
     Vector3 push = state.Repulsion;
@@ -83,7 +83,7 @@ internal static class PackFollowBehaviour {
       return true;
     }
     if (now >= state.NextPlan || !state.HasTarget) {
-      state.NextPlan = now + 0.45f + Fraction(ai.GetInstanceID(), 0.25f);
+      state.NextPlan = now + 0.45f + StableFraction(ai.GetInstanceID(), 0.25f);
       state.HasTarget = PlanFormationTarget(ai, character, follow, inner, outer, push, out state.Target);
     }
     if (!state.HasTarget) { StopMoving(ai); return true; }
@@ -131,12 +131,12 @@ internal static class PackFollowBehaviour {
     // An animal standing on the owner gets a fixed per-animal bearing, since no direction can be
     // derived.
     if (away.sqrMagnitude < 0.04f) {
-      float seededAngle = Fraction(ai.GetInstanceID(), 360f);
+      float seededAngle = StableFraction(ai.GetInstanceID(), 360f);
       away = Quaternion.Euler(0f, seededAngle, 0f) * Vector3.forward;
     }
     away.Normalize();
     float desiredDistance = Mathf.Lerp(inner, outer,
-        Fraction(ai.GetInstanceID() * 31, 1f));
+        StableFraction(ai.GetInstanceID() * 31, 1f));
     Vector3 slotPush = repulsion.sqrMagnitude > 0.01f
         ? repulsion.normalized * Mathf.Min(3.5f,
             repulsion.magnitude)
@@ -233,7 +233,7 @@ internal static class PackFollowBehaviour {
     return state;
   }
 
-  private static float Fraction(int seed, float range) {
+  private static float StableFraction(int seed, float range) {
     int value = seed ^ (seed << 13);
     value ^= (int)((uint)value >> 17);
     value ^= value << 5;
