@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace PriraVia.TameAI;
 
-internal static class LocalBehaviour {
+internal static class LocalIdleBehaviour {
   private static readonly Func<BaseAI, float, Vector3, float, bool, bool> MoveTo =
       AccessTools.MethodDelegate<Func<BaseAI, float, Vector3, float, bool, bool>>(
           AccessTools.Method(typeof(BaseAI), "MoveTo", new[] { typeof(float), typeof(Vector3), typeof(float), typeof(bool) }));
@@ -328,7 +328,7 @@ internal static class LocalIdleBehaviourPatch {
   /// <summary>
   /// Returning false skips the game's own idle movement for this tick.
   /// </summary>
-  private static bool Prefix(BaseAI __instance, float dt) => LocalBehaviour.BeforeIdle(__instance, dt);
+  private static bool Prefix(BaseAI __instance, float dt) => LocalIdleBehaviour.BeforeIdle(__instance, dt);
 }
 
 [HarmonyPatch(typeof(BaseAI), "RandomMovement")]
@@ -341,7 +341,7 @@ internal static class WanderAmplitudePatch {
     __state = __instance.m_randomMoveRange;
     if (!Authority.IsLocalParkedTame(__instance, out Character character, out _) ||
         Authority.IsCompanionAlpha(character) ||
-        !LocalBehaviour.HasNearbyPlayer(character.transform.position)) return;
+        !LocalIdleBehaviour.HasNearbyPlayer(character.transform.position)) return;
     __instance.m_randomMoveRange = __state * TameAIPlugin.WanderAmplitude.Value;
   }
 
@@ -350,5 +350,5 @@ internal static class WanderAmplitudePatch {
 
 [HarmonyPatch(typeof(Character), nameof(Character.Damage))]
 internal static class EnvironmentalDamageResponsePatch {
-  private static void Prefix(Character __instance, HitData hit) => LocalBehaviour.EnvironmentalDamage(__instance, hit);
+  private static void Prefix(Character __instance, HitData hit) => LocalIdleBehaviour.EnvironmentalDamage(__instance, hit);
 }

@@ -74,7 +74,7 @@ namespace PriraVia.TameAI
         /// Unpatching comes first so no patched method runs against the static state while it is
         /// being cleared.
         /// </summary>
-        private void OnDestroy() { if(harmony!=null) harmony.UnpatchSelf(); WanderSafety.Clear(); LocalBehaviour.Clear(); PackFollowBehaviour.Clear(); Instance=null; }
+        private void OnDestroy() { if(harmony!=null) harmony.UnpatchSelf(); WanderSafety.Clear(); LocalIdleBehaviour.Clear(); PackFollowBehaviour.Clear(); Instance=null; }
 
         /// <summary>
         /// Config may not be bound yet, or the plugin may already be destroyed, so both are checked

@@ -118,7 +118,7 @@ namespace PriraVia.TameAI
 
     [HarmonyPatch(typeof(BaseAI),"OnDestroy")]
     internal static class ForgetDestroyedAiPatch
-    { private static void Prefix(BaseAI __instance){ WanderSafety.Forget(__instance); LocalBehaviour.Forget(__instance); PackFollowBehaviour.Forget(__instance); } }
+    { private static void Prefix(BaseAI __instance){ WanderSafety.Forget(__instance); LocalIdleBehaviour.Forget(__instance); PackFollowBehaviour.Forget(__instance); } }
 
     [HarmonyPatch(typeof(BaseAI),"Awake")]
     internal static class ArmExistingTamePatch
