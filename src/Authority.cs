@@ -8,13 +8,11 @@ namespace PriraVia.TameAI
     /// </summary>
     internal static class Authority
     {
+        // These keys are read from the creature's ZDO, so their spelling must match whatever
+        // writes them.
         private const string CompanionAlpha = "GoblinHeim.Companion.Alpha";
         private const string CompanionWounded = "GoblinHeim.Companion.Wounded";
         private const string CompanionHealing = "GoblinHeim.Companion.Healing";
-        /// <summary>
-        /// These keys are read from the creature's ZDO, so their spelling must match whatever
-        /// writes them.
-        /// </summary>
         private const string CompanionRecovery = "GoblinHeim.Companion.RecoveryPending";
 
         internal static bool IsCompanionAlpha(Character character)

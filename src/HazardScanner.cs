@@ -138,7 +138,8 @@ namespace PriraVia.TameAI
             // creature tolerates 0.44 m.
             var depth = Mathf.Max(0.25f, height * 0.22f);
             if (!character.IsSwimming()) return ground < water - depth;
-            // A swimmer can cross deep water, but still approaches the shoreline in the mainland.
+            // A swimmer may stay in deep water, but is refused a point whose ground lies more than
+            // 0.15 m below the ground under it, so it heads toward shore.
             return ZoneSystem.instance.GetSolidHeight(character.transform.position, out var start) && ground < start - 0.15f;
         }
 

@@ -198,7 +198,7 @@ internal static class LocalIdleBehaviour {
     if (player == null) return;
     state.DetectedPlayer = player.GetInstanceID();
     // A roll from 0 to 100 compared with the chance setting. The seed includes the whole second,
-    // so a player who stays seen gets a new roll at most once per second.
+    // so each new detection gets its own roll.
     if (StableFraction(ai.GetInstanceID() ^ player.GetInstanceID() ^ Mathf.FloorToInt(now), 100f) >=
         TameAIPlugin.CuriosityChance.Value)
       return;
